@@ -25,7 +25,7 @@ namespace AlgoNxpIMX8MM
 
     public class AlgoNxpIMX8MMData : MarshalByRefObject
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         #region Register and fuse address defs.
 

@@ -20,7 +20,7 @@ namespace AlgoNxpIMX8MM
 
         protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
-        public AlgoNxpIMX8MMLockSecureBoot(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, DeviceState deviceStateSelection)
+        public AlgoNxpIMX8MMLockSecureBoot(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, AlgoNxpIMX8MM.DeviceState deviceStateSelection)
         {
             _api = api;
             _parms = parameters;
@@ -41,14 +41,14 @@ namespace AlgoNxpIMX8MM
         public void Run()
         {
             // Fuse writes are permanent, so this is the only branch where the device changes.
-            if ((_parms.JobProcess == Convert.ToInt32(JobProgVerifyProcess.SecureProgramAndVerifyBelle)) ||
-                (_parms.JobProcess == Convert.ToInt32(JobProgVerifyProcess.SecureVerifyOnlyBelle)))
+            if ((_parms.JobProcess == Convert.ToInt32(AlgoNxpIMX8MM.JobProgVerifyProcess.SecureProgramAndVerifyBelle)) ||
+                (_parms.JobProcess == Convert.ToInt32(AlgoNxpIMX8MM.JobProgVerifyProcess.SecureVerifyOnlyBelle)))
             {
                 uint regWordAddress;
                 uint regOr;
                 uint regMask;
 
-                if (_parms.JobProcess == Convert.ToInt32(JobProgVerifyProcess.SecureProgramAndVerifyBelle))
+                if (_parms.JobProcess == Convert.ToInt32(AlgoNxpIMX8MM.JobProgVerifyProcess.SecureProgramAndVerifyBelle))
                 {
                     Logger.Info(" -------- Write HAB Lock bits --------------------------------------");
 

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoNxpIMX8MM
 {
@@ -10,7 +10,7 @@ namespace AlgoNxpIMX8MM
     public class AlgoNxpIMX8MMPowerUpOperation : IRun, IOperation
     {
         #region Fields & Constructors
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private readonly AlgoNxpIMX.IMXParameters _parms;
 

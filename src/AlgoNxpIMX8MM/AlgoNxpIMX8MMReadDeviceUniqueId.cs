@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoNxpIMX8MM
 {
@@ -14,7 +14,7 @@ namespace AlgoNxpIMX8MM
     {
         #region Fields & Constructors
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private readonly AlgoNxpIMX.IMXParameters _parms;
 

@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using AlgoBase;
 using AlgoPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
 namespace AlgoNxpIMX8MM
@@ -14,7 +14,7 @@ namespace AlgoNxpIMX8MM
     {
         #region Fields & Constructors
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private readonly IAlgoFpgaApi _api;
 
@@ -53,10 +53,9 @@ namespace AlgoNxpIMX8MM
 
         public void Run()
         {
-            // The byte code must be loaded before the handshake, which runs through the JTAG
-            // object's MbApi.
+            // The byte code must be loaded before the handshake, which waits for it to start.
             MicroBlazeHandler.LoadByteCode(this._nxpJtag.MbApi, this._api);
-            _nxpJtag.MbApi.HandshakeWithMbCodeAtStartup();
+            HandshakeWithMbCodeAtStartup();
         }
 
         /// <summary>

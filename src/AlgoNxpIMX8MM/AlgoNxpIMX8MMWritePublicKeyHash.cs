@@ -1,9 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using AlgoPhy;
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.DriverInterface.Driver.SpecialFeature;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver.SpecialFeature;
 using ViperExceptions;
 
 namespace AlgoNxpIMX8MM
@@ -17,7 +17,7 @@ namespace AlgoNxpIMX8MM
     {
         #region Fields & Constructors
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private readonly AlgoNxpIMX.IMXParameters _parms;
 
@@ -39,7 +39,7 @@ namespace AlgoNxpIMX8MM
 
             Enabled = true;
 
-            SecureBootPublicKeyHash = new KeySpecialFeature(DataIO.Viper.DriverInterface.Driver.SpecialFeature.SecurityDataUser.DriverUser, true)
+            SecureBootPublicKeyHash = new KeySpecialFeature(AlbeRo.Viper.DriverInterface.Driver.SpecialFeature.SecurityDataUser.DriverUser, true)
             {
                 UseCaseTemplateKey = "HASH_TEMPLATE"
             };
@@ -93,9 +93,9 @@ namespace AlgoNxpIMX8MM
                 }
 
                 // The length must match exactly; the loops below walk the data 4 bytes at a time.
-                if (data.Length != AlgoNxpIMX8MMData.PublicKeyIndivNoAddrLen)
+                if (data.Length != AlgoNxpIMX8MMData.PUBLICKEY_HASH_LENGTH)
                 {
-                    throw new ViperException(AlgoFoundation.ErrorCodes.DriverConfigurationSecurityDataNotFound, string.Format(" HAB Public Key Hash: Invalid data length - Expected {0} bytes - Received {1} ", AlgoNxpIMX8MMData.PublicKeyIndivNoAddrLen, data.Length));
+                    throw new ViperException(AlgoFoundation.ErrorCodes.DriverConfigurationSecurityDataNotFound, string.Format(" HAB Public Key Hash: Invalid data length - Expected {0} bytes - Received {1} ", AlgoNxpIMX8MMData.PUBLICKEY_HASH_LENGTH, data.Length));
                 }
 
                 // ****       PROGRAM PUBLIC KEY HASH      *****

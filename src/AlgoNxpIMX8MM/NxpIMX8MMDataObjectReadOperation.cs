@@ -32,7 +32,7 @@ namespace AlgoNxpIMX8MM
         private bool _enabled = true; // default enabled always
         protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
-        public NxpIMX8MMDataObjectReadOperation(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, DeviceState deviceStateSelection)
+        public NxpIMX8MMDataObjectReadOperation(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, AlgoNxpIMX8MM.DeviceState deviceStateSelection)
         {
             _api = api;
             _parms = parameters;

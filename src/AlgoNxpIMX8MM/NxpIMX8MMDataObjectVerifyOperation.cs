@@ -22,7 +22,7 @@ namespace AlgoNxpIMX8MM
 
         protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
-        public NxpIMX8MMDataObjectVerifyOperation(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, DeviceState deviceStateSelection)
+        public NxpIMX8MMDataObjectVerifyOperation(AlgoPhy.IAlgoFpgaApi api, AlgoNxpIMX.IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, AlgoNxpIMX8MM.DeviceState deviceStateSelection)
         {
             _parms = parameters;
             _api = api;
@@ -61,7 +61,7 @@ namespace AlgoNxpIMX8MM
             int inDataLength = inData.Length;
             if (inDataLength > AlgoNxpIMX8MMData.MAC_ADDRESS_LENGTH)
             {
-                inDataLength = AlgoNxpIMX8MMData.MAC_ADDRESS_LENGTH;
+                inDataLength = (int)AlgoNxpIMX8MMData.MAC_ADDRESS_LENGTH;
                 for (int i = inDataLength; i < inData.Length; ++i)
                 {
                     if (inData[i] != 0)

@@ -16,7 +16,7 @@ namespace AlgoNxpIMX8MM
     [Serializable]
     public class NxpIMX8MMDataObjectWriteOperation : IConsumeDataV3
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private IMXParameters _parms;
         private IAlgoFpgaApi _api;
@@ -24,7 +24,7 @@ namespace AlgoNxpIMX8MM
         private AlgoNxpIMX8MMJtag _nxpJtag;
         private bool _enabled = true;
         
-        public NxpIMX8MMDataObjectWriteOperation(IAlgoFpgaApi api, IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, DeviceState deviceStateSelection)
+        public NxpIMX8MMDataObjectWriteOperation(IAlgoFpgaApi api, IMXParameters parameters, AlgoNxpIMX8MMData imxData, AlgoNxpIMX8MMJtag nxpJtag, AlgoNxpIMX8MM.DeviceState deviceStateSelection)
         {
             _parms = parameters;
             _api = api;

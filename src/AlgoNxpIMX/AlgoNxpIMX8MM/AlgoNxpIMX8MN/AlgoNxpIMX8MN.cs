@@ -11,10 +11,8 @@ using AlgoFoundation;
 using AlgoNxpIMX8MM;
 using AlgoPhy;
 using AlgoPhy.FpgaDesign;
-using AlgoPhy.Registers;
-using DataIO.LumenX.Utilities;
-using DataIO.Viper.DriverBase.Driver;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverBase.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using ViperExceptions;
 

@@ -6,9 +6,9 @@ using AlgoNxpIMX8MM;
 
 using AlgoPhy;
 
-using DataIO.Logger;
-using DataIO.Viper.DriverBase.Driver;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverBase.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 using ViperExceptions;
 using AlgoFoundation;
@@ -42,7 +42,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
             /// <summary>
             /// Shared by every operation instance as it is static.
             /// </summary>
-            protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+            protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
             protected IMXParameters _parms;
             protected AlgoNxpIMX8MMJtag _nxpJtag;
@@ -166,7 +166,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                         if (shadowUint != 0x00000000)
                         {
                             uint fuseAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(_startOffset + (uint)item);
-                            MbApiResponseData response = _nxpJtag.WriteOcotpFuseWord(fuseAddress, shadowUint);
+                            MbApiResponse response = _nxpJtag.WriteOcotpFuseWord(fuseAddress, shadowUint);
                             if (response.Fail)
                             {
                                 throw new ViperException(ErrorCodes.FileIOLoadFailed, $"   DUT{_parms.DutId}: Write eFUSE Address {fuseAddress:X2} FAILED");

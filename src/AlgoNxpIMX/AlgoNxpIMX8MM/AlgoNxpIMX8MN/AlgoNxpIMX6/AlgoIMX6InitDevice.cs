@@ -1,5 +1,5 @@
-using DataIO.Logger;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
 using ViperExceptions;
 using AlgoPhy;
 using AlgoFoundation;
@@ -115,7 +115,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
         }
         #endregion
 
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
     }
     #endregion
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using AlgoNxpIMX8MM;
 
 namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6

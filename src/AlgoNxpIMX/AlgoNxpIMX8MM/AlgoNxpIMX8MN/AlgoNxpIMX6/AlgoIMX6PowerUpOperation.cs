@@ -12,7 +12,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
     [Serializable]
     public class AlgoIMX6PowerUpOperation : IRun
     {
-        protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
         private IAlgoFpgaApi _api;
         private IMXParameters _parms;

@@ -2,10 +2,8 @@ using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
 using AlgoPhy.FpgaDesign;
-using DataIO.Viper.DriverBase;
-using DataIO.Viper.DriverBase.Driver;
-using DataIO.Viper.DriverInterface;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverBase.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -218,7 +216,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
             switch (type)
             {
                 case ExecutionFlowType.OverridenProgramming:
-                    foreach (DataIO.Viper.DriverInterface.Driver.IRun operation in PreRegionOperations)
+                    foreach (AlbeRo.Viper.DriverInterface.Driver.IRun operation in PreRegionOperations)
                     {
                         if (operation.Enabled)
                         {
@@ -282,7 +280,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
                     break;
 
                 case ExecutionFlowType.CustomFlow:
-                    foreach (DataIO.Viper.DriverInterface.Driver.IRun userDefinedOperation in PreRegionOperations)
+                    foreach (AlbeRo.Viper.DriverInterface.Driver.IRun userDefinedOperation in PreRegionOperations)
                     {
                         if (userDefinedOperation.Enabled)
                         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.DriverInterface.Driver;
 
 namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX8MNULBGA306;
 

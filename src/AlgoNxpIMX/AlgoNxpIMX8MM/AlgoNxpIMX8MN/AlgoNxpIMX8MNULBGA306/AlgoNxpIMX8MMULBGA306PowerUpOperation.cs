@@ -2,8 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using AlgoPhy;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Logger;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Logger;
 
 namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX8MNULBGA306;
 
@@ -14,7 +14,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX8MNULBGA306;
 [Serializable]
 public class AlgoNxpIMX8MMULBGA306PowerUpOperation : IRun, IOperation
 {
-    protected static readonly DAIOLogger Logger = DAIOLogManager.GetCurrentClassLogger();
+    protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
 
     private IAlgoFpgaApi _api;
     private IMXParameters _parms;
