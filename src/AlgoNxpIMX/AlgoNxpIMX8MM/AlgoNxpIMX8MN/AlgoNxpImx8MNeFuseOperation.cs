@@ -181,9 +181,10 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                // Byte offset of the range start within the region, e.g. slice 65 of 16 bytes
-                // gives 1040; the mask index and fuse address are both derived from it.
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                // Image address of the range start: the region's memory map offset plus the
+                // region-relative slice offset, e.g. 1024 + 16 gives 1040; the mask index and fuse
+                // address are both derived from it.
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc) { }
@@ -281,7 +282,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
             public void BeginRange(IMemoryRegion region, long startSliceIndex)
             {
                 _currentRegion = region;
-                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
+                _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes + region.MemoryMapOffset);
             }
 
             public void EndRange(int[] rangeCrc) { }
@@ -366,8 +367,8 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
             {
                 _currentRegion = region;
                 _startOffset = (uint)(startSliceIndex * region.SliceSizeBytes);
-                // Unlike write and verify, reading adds the region's memory map offset before
-                // converting to a fuse address; the two paths only agree when that offset is zero.
+                // Like write and verify, reading adds the region's memory map offset before
+                // converting to a fuse address.
                 _readStartAddress = _startOffset + (uint)_currentRegion.MemoryMapOffset;
             }
 
