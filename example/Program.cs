@@ -17,7 +17,7 @@ using ViperExceptions;
 
 public static class Host
 {
-    private class MultiSlice : IMultiSlice
+    public class MultiSlice : IMultiSlice
     {
         public byte[] Data { get; set; }
         public long NumberOfSlices { get; set; }
