@@ -21,8 +21,6 @@ namespace AlbeRo.Viper.DriverInterface.Driver
 
     public interface IMemoryRegion
     {
-        string Name { get; }
-        long NumSlices { get; }
         long SliceSizeBytes { get; }
         long MemoryMapOffset { get; }
     }
