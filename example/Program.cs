@@ -47,8 +47,7 @@ public static class Host
 
         string devicePath = options.GetValueOrDefault("device", "chip.device.json");
         var fpga = new SimulatedFpga(options.ContainsKey("empty") ? null : SimulatedChip.Load(devicePath));
-        var driverType = typeof(AlgoNxpIMX.IMXParameters).Assembly.GetTypes().First(t => t.FullName == args[0] || t.Name == args[0]);
-        var driver = (BaseAlgo)Activator.CreateInstance(driverType);
+        var driver = CreateDriver(args[0]);
         driver.FpgaApi = fpga;
         driver.HsmCall = new HsmApi();
         try
@@ -119,6 +118,13 @@ public static class Host
         }
     }
 
+    /// <summary>The driver class of that full or short name.</summary>
+    public static BaseAlgo CreateDriver(string className)
+    {
+        var driverType = typeof(AlgoNxpIMX.IMXParameters).Assembly.GetTypes().First(t => t.FullName == className || t.Name == className);
+        return (BaseAlgo)Activator.CreateInstance(driverType);
+    }
+
     private static List<object> AllOperations(BaseAlgo driver)
     {
         var operations = new List<object> { driver.PowerUp, driver.PowerDown };
@@ -180,7 +186,12 @@ public static class Host
 
         foreach (var step in queue)
         {
-            foreach (int index in step.OperationType == DriverOperationType.PreRegionOperation ? new int[0] : step.Regions)
+            if (step.OperationType == DriverOperationType.PreRegionOperation)
+            {
+                step.Operation.Run();
+                continue;
+            }
+            foreach (int index in step.Regions)
             {
                 switch (step.OperationType)
                 {
@@ -204,8 +215,6 @@ public static class Host
                         break;
                 }
             }
-            if (step.OperationType == DriverOperationType.PreRegionOperation)
-                step.Operation.Run();
         }
     }
 

@@ -139,7 +139,7 @@ public class JobTests
         var device = NewDevice();
         var (_, output, chip) = Run(device, driver, "verify", "--data", FuseFile(), "--set", "ExpectedJtagId=0x0891B01D");
         var info = JObject.Parse(output.Trim().Split('\n')[^1])[infoKey];
-        var algo = (AlgoBase.BaseAlgo)Activator.CreateInstance(Array.Find(typeof(AlgoNxpIMX.IMXParameters).Assembly.GetTypes(), t => t.Name == driver));
+        var algo = Host.CreateDriver(driver);
         algo.FpgaApi = new SimulatedFpga(chip);
         algo.Init();
 

@@ -14,7 +14,7 @@ public class RuleTests
 {
     private static BaseAlgo Driver(string name, SimulatedChip chip, Action<BaseAlgo> configure = null)
     {
-        var driver = (BaseAlgo)Activator.CreateInstance(Array.Find(typeof(AlgoNxpIMX.IMXParameters).Assembly.GetTypes(), t => t.Name == name));
+        var driver = Host.CreateDriver(name);
         driver.FpgaApi = new SimulatedFpga(chip);
         configure?.Invoke(driver);
         driver.Init();
