@@ -171,17 +171,23 @@ public static class Host
             var region = driver.MemoryRegions[index];
             return loaded[index] = image.Skip((int)region.MemoryMapOffset).Take((int)(region.NumSlices * region.SliceSizeBytes)).ToArray();
         }
+        void Operate(int index, string name, byte[] data)
+        {
+            var result = RunRegionOperation(driver.MemoryRegions[index], name, data);
+            if (name == "Read")
+                readData.Add((driver.MemoryRegions[index].Name, result));
+        }
         void HostOperation(int index, byte[] data)
         {
             if (command == "program")
             {
-                RunRegionOperation(driver.MemoryRegions[index], "Program", data);
-                RunRegionOperation(driver.MemoryRegions[index], "Verify", data);
+                Operate(index, "Program", data);
+                Operate(index, "Verify", data);
             }
             else if (command == "verify")
-                RunRegionOperation(driver.MemoryRegions[index], "Verify", data);
+                Operate(index, "Verify", data);
             else
-                readData.Add((driver.MemoryRegions[index].Name, RunRegionOperation(driver.MemoryRegions[index], "Read", data)));
+                Operate(index, "Read", data);
         }
 
         foreach (var step in queue)
@@ -205,13 +211,13 @@ public static class Host
                         HostOperation(index, Load(index));
                         break;
                     case DriverOperationType.RegionProgram:
-                        RunRegionOperation(driver.MemoryRegions[index], "Program", Load(index));
+                        Operate(index, "Program", Load(index));
                         break;
                     case DriverOperationType.RegionVerify:
-                        RunRegionOperation(driver.MemoryRegions[index], "Verify", Load(index));
+                        Operate(index, "Verify", Load(index));
                         break;
                     case DriverOperationType.ReadFrmMultiPorts:
-                        readData.Add((driver.MemoryRegions[index].Name, RunRegionOperation(driver.MemoryRegions[index], "Read", Load(index))));
+                        Operate(index, "Read", Load(index));
                         break;
                 }
             }
