@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using AlbeRo.Viper.DriverInterface.Driver;
 using Newtonsoft.Json.Linq;
 using SimulatedDevice;
 using Xunit;
@@ -38,7 +40,15 @@ public class JobTests
         string[] verify = [.. Provision(data), "--set", "JobProcessEnum=SecureVerifyOnlyBelle"];
         verify[1] = "verify";
 
-        Assert.Equal(0, Run(device, verify).Exit);
+        var provisioned = Run(device, verify);
+        Assert.Equal(0, provisioned.Exit);
+        var algo = Host.CreateDriver(Imx8mm);
+        algo.FpgaApi = new SimulatedFpga(provisioned.Chip);
+        algo.Init();
+        algo.PowerUp.Run();
+        algo.PreRegionOperations.ForEach(op => op.Run());
+        var macVerify = (IConsumeDataV3)algo.MemoryRegions[0].Operations.First(o => o.Name == "Verify");
+        macVerify.BeginWrite(new Host.MultiSlice { Data = Mac[..6], NumberOfSlices = 6 });
         var blank = Run(NewDevice(), verify);
         Assert.Equal(1, blank.Exit);
         Assert.Contains("MAC Address failed verification", blank.Output);

@@ -69,6 +69,8 @@ public class RuleTests
         Run(3, "Verify", 0, 0x00000001);
         var mismatch = Assert.Throws<ViperException>(() => Run(3, "Verify", 0, 0x00000003));
         Assert.Contains("Expected: 0x00000003, Actual: 0x00000001", mismatch.Message);
+        Run(0, "Program", 0xFFFFFFFF);
+        Assert.Equal(0x03F0F60Cu, chip.Fuses[0]);
     }
 
     [Theory]

@@ -97,7 +97,9 @@ namespace AlgoNxpIMX8MM
                 throw new ViperException(ErrorCodes.InternalErrorReadBufferLength, "Verify MAC Address: Internal error - Read data length");
             }
             int byteIndex = 0;
-            // Reads 4 bytes at index 4 below, so inData must hold at least 8 bytes.
+            // Reads 4 bytes at index 4 below, so pad inData to two words.
+            if (inData.Length < 2 * sizeof(uint))
+                Array.Resize(ref inData, 2 * sizeof(uint));
             uint verifyFuse1 = AlgoNxpIMX8MMData.UintFromByteArray(inData, byteIndex);
             byteIndex += 4;
             uint readFuse1 = AlgoNxpIMX8MMData.UintFromByteArray(responseFuse1.ResponseData, 0);

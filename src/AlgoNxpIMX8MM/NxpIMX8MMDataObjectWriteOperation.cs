@@ -99,14 +99,15 @@ namespace AlgoNxpIMX8MM
             dataToWrite &= AlgoNxpIMX8MMData.MACADDRESS0_MASK;
             MbApiResponse supergodSetupResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
+            if (supergodSetupResponse.Fail)
+                throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 
             dataToWrite = AlgoNxpIMX8MMData.UintFromByteArray(data, (int)index); index += sizeof(uint);
             dataToWrite &= AlgoNxpIMX8MMData.MACADDRESS1_MASK;
             MbApiResponse loadInstructionResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
 
-            // Both fuse words are written before any result is checked, so a failure on the first
-            // word still lets the second word be burned.
+            // The second fuse word is burned only after the first has succeeded.
             if ((supergodSetupResponse.Fail || (loadInstructionResponse.Fail)))
                 throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 

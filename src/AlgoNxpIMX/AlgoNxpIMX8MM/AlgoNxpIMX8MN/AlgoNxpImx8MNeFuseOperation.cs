@@ -160,7 +160,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                     if (_parms.eFuseMasks[savedIndex] != 0x00000000)
                     {
                         // Mask is applied on Burning eFuses
-                        var shadowUint = AlgoNxpIMX8MMData.UintFromByteArray(shadow, item);
+                        var shadowUint = AlgoNxpIMX8MMData.UintFromByteArray(shadow, item) & _parms.eFuseMasks[savedIndex];
                         // Zero words are skipped because burning zero changes no fuse and costs a
                         // JTAG write.
                         if (shadowUint != 0x00000000)
