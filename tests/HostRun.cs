@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using AlgoBase;
 using SimulatedDevice;
 
 /// <summary>Runs the example host on a chip file of the test's own and data images it writes.</summary>
@@ -34,6 +35,16 @@ public static class HostRun
         HexFile(words.Select(w => (w.Address, BitConverter.GetBytes(w.Word))).ToArray());
 
     public static string MacFile(params byte[] mac) => HexFile((0, mac));
+
+    /// <summary>A driver on the site of the given chip, configured and initialised.</summary>
+    public static BaseAlgo Driver(string name, SimulatedChip chip, Action<BaseAlgo> configure = null)
+    {
+        var driver = Host.CreateDriver(name);
+        driver.FpgaApi = new SimulatedFpga(chip);
+        configure?.Invoke(driver);
+        driver.Init();
+        return driver;
+    }
 
     public static string[] Provision(string data) => new[]
     {

@@ -42,9 +42,7 @@ public class JobTests
 
         var provisioned = Run(device, verify);
         Assert.Equal(0, provisioned.Exit);
-        var algo = Host.CreateDriver(Imx8mm);
-        algo.FpgaApi = new SimulatedFpga(provisioned.Chip);
-        algo.Init();
+        var algo = Driver(Imx8mm, provisioned.Chip);
         algo.PowerUp.Run();
         algo.PreRegionOperations.ForEach(op => op.Run());
         var macVerify = (IConsumeDataV3)algo.MemoryRegions[0].Operations.First(o => o.Name == "Verify");
@@ -149,9 +147,7 @@ public class JobTests
         var device = NewDevice();
         var (_, output, chip) = Run(device, driver, "verify", "--data", FuseFile(), "--set", "ExpectedJtagId=0x0891B01D");
         var info = JObject.Parse(output.Trim().Split('\n')[^1])[infoKey];
-        var algo = Host.CreateDriver(driver);
-        algo.FpgaApi = new SimulatedFpga(chip);
-        algo.Init();
+        var algo = Driver(driver, chip);
 
         Assert.Equal("0x891B01D", (string)info["JTAGID"]);
         var uid = BitConverter.GetBytes(chip.Fuses[1]);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AlbeRo.Viper.DriverInterface.Driver;
-using AlgoBase;
 using AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN;
 using SimulatedDevice;
 using ViperExceptions;
@@ -12,15 +11,6 @@ using static HostRun;
 /// <summary>The rules, branches and error paths the jobs rest on.</summary>
 public class RuleTests
 {
-    private static BaseAlgo Driver(string name, SimulatedChip chip, Action<BaseAlgo> configure = null)
-    {
-        var driver = Host.CreateDriver(name);
-        driver.FpgaApi = new SimulatedFpga(chip);
-        configure?.Invoke(driver);
-        driver.Init();
-        return driver;
-    }
-
     [Theory]
     [InlineData("AlgoNxpIMX8MN")]
     [InlineData("AlgoIMX6")]

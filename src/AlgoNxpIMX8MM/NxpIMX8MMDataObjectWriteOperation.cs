@@ -99,6 +99,7 @@ namespace AlgoNxpIMX8MM
             dataToWrite &= AlgoNxpIMX8MMData.MACADDRESS0_MASK;
             MbApiResponse supergodSetupResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
+            // The second fuse word is burned only after the first has succeeded.
             if (supergodSetupResponse.Fail)
                 throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 
@@ -107,8 +108,7 @@ namespace AlgoNxpIMX8MM
             MbApiResponse loadInstructionResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
 
-            // The second fuse word is burned only after the first has succeeded.
-            if ((supergodSetupResponse.Fail || (loadInstructionResponse.Fail)))
+            if (loadInstructionResponse.Fail)
                 throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 
             // Only the six address bytes are stored, and only after both fuse writes have
