@@ -416,11 +416,11 @@ In addition, these provisioned OTP fuse areas are locked, and the HAB enforcemen
             PowerUp.Run();
 
             NxpJtagHelper.JtagReset();
-            int tapid = NxpJtagHelper.JtagGetDapCount();
+            int dapCount = NxpJtagHelper.JtagGetDapCount();
 
             PowerDown.Run();
 
-            var result = tapid < 1;
+            var result = dapCount < 1;
             Logger.Info($" *** Dut {this.DutId}: ALGO-EST - End, --- >>> Result {result}  <<< --- *** ");
             return result;
         }

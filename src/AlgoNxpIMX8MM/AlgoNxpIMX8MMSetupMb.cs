@@ -69,8 +69,8 @@ namespace AlgoNxpIMX8MM
             uint scrVal = _api.MBReadMemory(0x1FEC, false);
 
             // This counts reads, not time; there is no delay between polls.
-            const int Maxware = 10;
-            for (int i = 0; i < Maxware; i++)
+            const int MaxReads = 10;
+            for (int i = 0; i < MaxReads; i++)
             {
                 // We expect zeroes in the scratch area until the MB code boots up, so keep polling.
                 scrVal = _api.MBReadMemory(0x1FFC, false);
@@ -90,7 +90,7 @@ namespace AlgoNxpIMX8MM
             // Write the first request (Check Version) to the MB, which should react basically immediately
             _api.MBWriteMemory(0xF, 0x1FF8, false);
 
-            for (int i = 0; i < Maxware; i++)
+            for (int i = 0; i < MaxReads; i++)
             {
                 scrVal = _api.MBReadMemory(0x1FFC, false);
                 if (scrVal == 0x6700AA55)

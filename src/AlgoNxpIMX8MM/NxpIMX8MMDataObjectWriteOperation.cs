@@ -97,18 +97,18 @@ namespace AlgoNxpIMX8MM
             uint fuseAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(AlgoNxpIMX8MMData.MACADDRESS_SHADOW_ADDRESS);
             uint dataToWrite = AlgoNxpIMX8MMData.UintFromByteArray(data, (int)index); index += sizeof(uint);
             dataToWrite &= AlgoNxpIMX8MMData.MACADDRESS0_MASK;
-            MbApiResponse supergodSetupResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
+            MbApiResponse firstWordResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
             // The second fuse word is burned only after the first has succeeded.
-            if (supergodSetupResponse.Fail)
+            if (firstWordResponse.Fail)
                 throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 
             dataToWrite = AlgoNxpIMX8MMData.UintFromByteArray(data, (int)index); index += sizeof(uint);
             dataToWrite &= AlgoNxpIMX8MMData.MACADDRESS1_MASK;
-            MbApiResponse loadInstructionResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
+            MbApiResponse secondWordResponse = _nxpJtag.WriteOcotpFuseWord(fuseAddress, dataToWrite);
             ++fuseAddress;
 
-            if (loadInstructionResponse.Fail)
+            if (secondWordResponse.Fail)
                 throw new ViperException(ErrorCodes.UnknownError, "Write MAC Address FAILED");
 
             // Only the six address bytes are stored, and only after both fuse writes have

@@ -288,12 +288,12 @@ Warning:
             // ------> END - PRE-REGION OPERATIONS <------
 
             // ------> START - REGION OPERATIONS <------
-            var setEnableReadAfterWrite = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
+            var regionAttrDataAlgoBound = new Dictionary<string, string> { { "IsDataAlgoBound", "true" } };
 
             // MAC is the only region built with RunConsumeOperationSerial. All other regions share
-            // the single setEnableReadAfterWrite dictionary, so editing that instance changes all
+            // the single regionAttrDataAlgoBound dictionary, so editing that instance changes all
             // eight of them.
-            var setEnableReadAfterWrite1RACO = new Dictionary<string, string>
+            var regionAttrRunConsumeOperation = new Dictionary<string, string>
             {
                 { "IsDataAlgoBound", "true" },
                 { "RunConsumeOperationSerial", "true" }
@@ -302,19 +302,19 @@ Warning:
             //                                                                                  Start REGION- Relative     Start REGION- Absolute     END REGION- Absolute   Relative
             //                                                                   Size of region(from image)  Alignment in Image file       Address in Image file      Address in Image file
             //                                                                               (eFuse Bank Id) Size of element                                                     //           (RBA mapping) Device Efuse Region Address
-            LockMemoryRegion = new AlgoNxpImx8MNeFuseOperation("LOCK", 1, 4, 0, 1024, setEnableReadAfterWrite, IMXPara, NxpJtagHelper); // (R5, R11)
+            LockMemoryRegion = new AlgoNxpImx8MNeFuseOperation("LOCK", 1, 4, 0, 1024, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
             // Regions are placed by absolute image address, which matches the file format in the
             // foot notes. LOCK starts at 1024 (0x400), the data file start address. BOOT_CFG
             // starts at 1136 (0x470), the address the foot note example uses for OTP Bank 0, word
             // 7.
-            BootCfgMemoryRegion = new AlgoNxpImx8MNeFuseOperation("BOOT_CFG", 20, 4, 0, 1136, setEnableReadAfterWrite, IMXPara, NxpJtagHelper); // (R3-R4)
-            SrkMemoryRegion = new AlgoNxpImx8MNeFuseOperation("SRK", 32, 4, 0, 1408, setEnableReadAfterWrite, IMXPara, NxpJtagHelper); // (R6-R7)
-            SjcMemoryRegion = new AlgoNxpImx8MNeFuseOperation("SJC", 8, 4, 0, 1536, setEnableReadAfterWrite, IMXPara, NxpJtagHelper); // (R8)
-            UsbIdMemoryRegion = new AlgoNxpImx8MNeFuseOperation("USB_ID", 1, 4, 0, 1568, setEnableReadAfterWrite, IMXPara, NxpJtagHelper); // (R9-R10)
-            MacMemoryRegion = new AlgoNxpImx8MNeFuseOperation("MAC", 8, 4, 0, 1600, setEnableReadAfterWrite1RACO, IMXPara, NxpJtagHelper);    // (R15-R16)
-            Gp1MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP1", 8, 4, 0, 1920, setEnableReadAfterWrite, IMXPara, NxpJtagHelper);      // (R17-R18)
-            Gp2MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP2", 8, 4, 0, 1952, setEnableReadAfterWrite, IMXPara, NxpJtagHelper);      // (R19-R20)
-            Gp5MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP5", 48, 4, 0, 2048, setEnableReadAfterWrite, IMXPara, NxpJtagHelper);      // (R29-R37)
+            BootCfgMemoryRegion = new AlgoNxpImx8MNeFuseOperation("BOOT_CFG", 20, 4, 0, 1136, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            SrkMemoryRegion = new AlgoNxpImx8MNeFuseOperation("SRK", 32, 4, 0, 1408, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            SjcMemoryRegion = new AlgoNxpImx8MNeFuseOperation("SJC", 8, 4, 0, 1536, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            UsbIdMemoryRegion = new AlgoNxpImx8MNeFuseOperation("USB_ID", 1, 4, 0, 1568, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            MacMemoryRegion = new AlgoNxpImx8MNeFuseOperation("MAC", 8, 4, 0, 1600, regionAttrRunConsumeOperation, IMXPara, NxpJtagHelper);
+            Gp1MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP1", 8, 4, 0, 1920, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            Gp2MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP2", 8, 4, 0, 1952, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
+            Gp5MemoryRegion = new AlgoNxpImx8MNeFuseOperation("GP5", 48, 4, 0, 2048, regionAttrDataAlgoBound, IMXPara, NxpJtagHelper);
 
             // The Add order fixes the region indices used by ConstructOperationQueue: 0 is LOCK, 1
             // is BOOT_CFG, and 2 to 8 follow in this order.

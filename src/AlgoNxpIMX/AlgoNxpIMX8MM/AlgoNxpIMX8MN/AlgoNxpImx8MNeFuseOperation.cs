@@ -154,13 +154,13 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                     // Maps the shadow offset to a mask entry, one per 16 bytes starting at offset
                     // 1024; offset 1040 gives index 1. Offsets below 1024 give a negative index
                     // and throw.
-                    long savedIndex = ((_startOffset + item) - 1024) / 16;
+                    long maskIndex = ((_startOffset + item) - 1024) / 16;
                     // A zero mask marks the whole word as not to be burned, so it is skipped even
                     // if the image holds data for it.
-                    if (_parms.eFuseMasks[savedIndex] != 0x00000000)
+                    if (_parms.eFuseMasks[maskIndex] != 0x00000000)
                     {
                         // Mask is applied on Burning eFuses
-                        var shadowUint = AlgoNxpIMX8MMData.UintFromByteArray(shadow, item) & _parms.eFuseMasks[savedIndex];
+                        var shadowUint = AlgoNxpIMX8MMData.UintFromByteArray(shadow, item) & _parms.eFuseMasks[maskIndex];
                         // Zero words are skipped because burning zero changes no fuse and costs a
                         // JTAG write.
                         if (shadowUint != 0x00000000)
@@ -243,10 +243,10 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                 Array.Copy(slice.Data, 0, shadow, 0, slice.Length);
                 for (int item = 0; item < slice.Length; item += 16)
                 {
-                    long savedIndex = ((_startOffset + item) - 1024) / 16;
+                    long maskIndex = ((_startOffset + item) - 1024) / 16;
                     // Only the bits set in this mask are compared; a zero mask excludes the word
                     // from verification entirely.
-                    uint eFuseMask = _parms.eFuseMasks[savedIndex];
+                    uint eFuseMask = _parms.eFuseMasks[maskIndex];
                     if (eFuseMask != 0x00000000)
                     {
                         // Mask is applied on Burning eFuses

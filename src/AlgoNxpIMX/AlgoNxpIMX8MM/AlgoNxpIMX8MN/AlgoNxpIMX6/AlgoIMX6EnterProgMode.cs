@@ -72,46 +72,46 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
 
             // Chain position 0 is used here, so the first IR/DR scan reaches the chip-level TAP
             // and not the target TAP selected below.
-            var r2 = _nxpJtag.ConfigJtag(_parms.TapInfo, 0, _parms.OcOtpBaseAddress);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            var response = _nxpJtag.ConfigJtag(_parms.TapInfo, 0, _parms.OcOtpBaseAddress);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
             // set IR to 0
-            r2 = _nxpJtag.LoadIr(SJC_IDCODE_INSTR);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.LoadIr(SJC_IDCODE_INSTR);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
-            r2 = _nxpJtag.CompareDr(0, 0);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.CompareDr(0, 0);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
             // This is the value the ID check compares against, not the IDCODE read later from the
             // target TAP.
-            var jtagIdValue = r2.ResponseValue;
+            var jtagIdValue = response.ResponseValue;
 
             // configure jtag for direct scan mode on the target TAP
-            r2 = _nxpJtag.ConfigJtag(_parms.TapInfo, _parms.TargetTap, _parms.OcOtpBaseAddress);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.ConfigJtag(_parms.TapInfo, _parms.TargetTap, _parms.OcOtpBaseAddress);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
-            r2 = _nxpJtag.LoadIr(IDCODE_INSTR); // IDCODE instruction
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.LoadIr(IDCODE_INSTR); // IDCODE instruction
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
-            r2 = _nxpJtag.CompareDr(0, 0);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.CompareDr(0, 0);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
             // The target TAP IDCODE is only logged and never compared.
-            var data = r2.ResponseValue;
+            var idCode = response.ResponseValue;
             Logger.Info($"   DUT{_parms.DutId}: JTAG_ID = 0x{jtagIdValue:X8} ");
-            Logger.Info($"   DUT{_parms.DutId}: IDCODE = 0x{data:X8} ");
+            Logger.Info($"   DUT{_parms.DutId}: IDCODE = 0x{idCode:X8} ");
 
             // This must run last so the later memory-write steps find the JTAG path already
             // prepared.
-            r2 = _nxpJtag.PrepareJtagOcotp();
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.PrepareJtagOcotp();
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
             // This is stored only after every scan has succeeded, so a failed run leaves the
             // earlier value in place.

@@ -72,13 +72,13 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
         /// </summary>
         public void Run()
         {
-            var r2 = _nxpJtag.WriteMem(CCM_CCGR0_ADDR, 0xf0c0_3fff);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            var response = _nxpJtag.WriteMem(CCM_CCGR0_ADDR, 0xf0c0_3fff);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
 
-            r2 = _nxpJtag.WriteMem(CCM_CCGR2_ADDR, 0xfc3f_f00c);
-            if (r2.Fail)
-                throw new ViperException(ErrorCodes.JTAGOperationError, r2.ResponseString);
+            response = _nxpJtag.WriteMem(CCM_CCGR2_ADDR, 0xfc3f_f00c);
+            if (response.Fail)
+                throw new ViperException(ErrorCodes.JTAGOperationError, response.ResponseString);
         }
             
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)

@@ -343,9 +343,9 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
 
             // If the unique ID was never read, a single zero byte is converted instead, so the
             // JSON always carries a UniqueID entry.
-            string temp = NxpDataHelper.ConvertByteToString(NxpDataHelper.DeviceUniqueId ?? new byte[1]);
+            string uniqueId = NxpDataHelper.ConvertByteToString(NxpDataHelper.DeviceUniqueId ?? new byte[1]);
             buildidentifier.Add("JTAGID", "0x" + NxpDataHelper.JtagId.ToString("X"));
-            buildidentifier.Add("UniqueID", temp);
+            buildidentifier.Add("UniqueID", uniqueId);
 
             // UserData stays null and is serialized as such, so consumers always get the same
             // three keys.
