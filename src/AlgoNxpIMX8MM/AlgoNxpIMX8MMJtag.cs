@@ -36,9 +36,7 @@ namespace AlgoNxpIMX8MM
 
         public AlgoPhy.MbApiResponse PrepareJtagOcotp()
         {
-            AlgoPhy.MbApiResponse status = new AlgoPhy.MbApiResponse { Fail = false };
-
-            status = MbApi.JtagInit();
+            AlgoPhy.MbApiResponse status = MbApi.JtagInit();
             if (status.Fail)
             {
                 return status;

@@ -39,7 +39,7 @@ namespace AlgoNxpIMX8MM
 
             Enabled = true;
 
-            SecureBootPublicKeyHash = new KeySpecialFeature(AlbeRo.Viper.DriverInterface.Driver.SpecialFeature.SecurityDataUser.DriverUser, true)
+            SecureBootPublicKeyHash = new KeySpecialFeature(SecurityDataUser.DriverUser, true)
             {
                 UseCaseTemplateKey = "HASH_TEMPLATE"
             };
@@ -74,10 +74,6 @@ namespace AlgoNxpIMX8MM
             {
                 // The flags are cleared first, so any exception below leaves the hash marked
                 // unverified and unencrypted.
-                _imxData.PublicKeyHashVerified = false;
-                _imxData.IsPublicKeyHashEncrypted = false;
-
-
                 _imxData.PublicKeyHashVerified = false;
                 _imxData.IsPublicKeyHashEncrypted = false;
                 // An all-zero GUID handle is treated the same as no key selected.

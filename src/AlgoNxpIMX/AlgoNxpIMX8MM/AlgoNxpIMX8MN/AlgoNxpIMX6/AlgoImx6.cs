@@ -33,14 +33,14 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
             NxpJtagHelper.JtagReset();
             int numDaps = NxpJtagHelper.JtagGetDapCount();
             PowerDown.Run();
-            bool ret = numDaps < 1 ? true : false;
+            bool ret = numDaps < 1;
             Logger.Info($" *** Dut {DutId}: ALGO-EST - End, --- >>> Result {ret}  <<< --- *** ");
             return ret;
         }
 
         public enum JobProgVerifyProcess
         {
-            [System.ComponentModel.Description("eFuse data programming")]
+            [Description("eFuse data programming")]
             DataProgramming,
             [Description("eFuse data verify")]
             VerifyOnly
@@ -84,8 +84,8 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
                                                 0x0,        0x0,        0xFFFFFFFF, 0xFFFFFFFF,
                                                 0x0,        0x0,        0x0,        0x0,
                                                 0x0,        0x3F,       0x0,        0x0 };
-            NumUserPages = (long)8;
-            PageSize = (long)4;
+            NumUserPages = 8;
+            PageSize = 4;
             IoVoltageLevels = VoltageLevels.V33;
             DriverId = CalculateDriverId(DeviceId, Version, AlgoTypeVersion, AlgoFlavor);
 
@@ -216,7 +216,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
             switch (type)
             {
                 case ExecutionFlowType.OverridenProgramming:
-                    foreach (AlbeRo.Viper.DriverInterface.Driver.IRun operation in PreRegionOperations)
+                    foreach (IRun operation in PreRegionOperations)
                     {
                         if (operation.Enabled)
                         {
@@ -259,9 +259,8 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
                         //Program lock fuses - last, after all other regions
                         if (enabledRegions != null && enabledRegions.Contains(0))
                         {
-                            // new int[1] holds a single zero, so this addresses region 0, LOCK.
-                            pOperationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionDataLoad, null, new int[1])); // new int[] { 0 }
-                            pOperationQueue.Enqueue(new DriverOperation(DriverOperationType.MemoryRegion, null, new int[1])); // new int[] { 0 }
+                            pOperationQueue.Enqueue(new DriverOperation(DriverOperationType.RegionDataLoad, null, new int[] { 0 }));
+                            pOperationQueue.Enqueue(new DriverOperation(DriverOperationType.MemoryRegion, null, new int[] { 0 }));
                         }
                     }
                     else if (Convert.ToInt32(JobProcessEnum) == Convert.ToInt32(JobProgVerifyProcess.VerifyOnly))
@@ -280,7 +279,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN.AlgoNxpIMX6
                     break;
 
                 case ExecutionFlowType.CustomFlow:
-                    foreach (AlbeRo.Viper.DriverInterface.Driver.IRun userDefinedOperation in PreRegionOperations)
+                    foreach (IRun userDefinedOperation in PreRegionOperations)
                     {
                         if (userDefinedOperation.Enabled)
                         {

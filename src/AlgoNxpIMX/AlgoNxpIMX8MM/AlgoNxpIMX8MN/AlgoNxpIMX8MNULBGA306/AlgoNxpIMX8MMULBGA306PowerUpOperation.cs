@@ -82,8 +82,8 @@ public class AlgoNxpIMX8MMULBGA306PowerUpOperation : IRun, IOperation
 
     public void Run()
     {
-        // Enables the board control for the default channel before any pin or supply is touched.
-        _api.MBControl(default(MBControlE), true);
+        // Holds the MicroBlaze in reset before any pin or supply is touched.
+        _api.MBControl(MBControlE.Reset, true);
 
         // Every control pin is driven low before power is applied, so none is high into an
         // unpowered device.

@@ -348,8 +348,6 @@ Warning:
             //Not in use
             bool result = false;
 
-            result = false;
-
             return result;
         }
 
