@@ -53,27 +53,18 @@ namespace AlgoNxpIMX8MM
                     Logger.Info(" -------- Write HAB Lock bits --------------------------------------");
 
                     regWordAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_ADDRESS);
-                    // Bits 15, 14 and 9 of the SRK/MAC lock word: 0x8000 + 0x4000 + 0x200 =
-                    // 0xC200.
-                    regOr =
-                        (((uint) 1) << 0x0f) +
-                        (((uint) 1) << 0x0e) +
-                        (((uint) 1) << 0x09);
-                    regMask =
-                        (((uint) 1) << 0x0f) +
-                        (((uint) 1) << 0x0e) +
-                        (((uint) 1) << 0x09);
+                    // Bits 15, 14 and 9 of the SRK/MAC lock word.
+                    regOr = AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_VALUE;
+                    regMask = AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_MASK;
                     if (_nxpJtag.WriteOcotpFuseWord(regWordAddress, regOr & regMask).Fail)
                     {
                         throw new ViperException(ErrorCodes.InternalErrorDataLength, $"SRK Hash and MAC Lock: Write FAILED");
                     }
 
                     regWordAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(AlgoNxpIMX8MMData.HAB_LOCK_ADDRESS);
-                    // Bit 25 of the HAB lock word: 0x02000000.
-                    regOr =
-                        (((uint) 1) << 0x19);
-                    regMask =
-                        (((uint) 1) << 0x19);
+                    // Bit 25 of the HAB lock word.
+                    regOr = AlgoNxpIMX8MMData.HAB_LOCK_VALUE;
+                    regMask = AlgoNxpIMX8MMData.HAB_LOCK_MASK;
                     if (_nxpJtag.WriteOcotpFuseWord(regWordAddress, regOr & regMask).Fail)
                     {
                         throw new ViperException(ErrorCodes.InternalErrorDataLength, $"HAB Lock: Write FAILED");
@@ -86,14 +77,8 @@ namespace AlgoNxpIMX8MM
                 bool verifyPass = true;
 
                 regWordAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_ADDRESS);
-                regOr =
-                    (((uint) 1) << 0x0f) +
-                    (((uint) 1) << 0x0e) +
-                    (((uint) 1) << 0x09);
-                regMask =
-                    (((uint) 1) << 0x0f) +
-                    (((uint) 1) << 0x0e) +
-                    (((uint) 1) << 0x09);
+                regOr = AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_VALUE;
+                regMask = AlgoNxpIMX8MMData.SRK_AND_MAC_LOCK_MASK;
                 AlgoPhy.MbApiResponseData response = _nxpJtag.ReadOcotpFuseWord(regWordAddress);
                 if (response.Fail)
                 {
@@ -112,10 +97,8 @@ namespace AlgoNxpIMX8MM
                 }
 
                 regWordAddress = AlgoNxpIMX8MMData.FuseAddressFromShadowAddress(AlgoNxpIMX8MMData.HAB_LOCK_ADDRESS);
-                regOr =
-                    (((uint) 1) << 0x19);
-                regMask =
-                    (((uint) 1) << 0x19);
+                regOr = AlgoNxpIMX8MMData.HAB_LOCK_VALUE;
+                regMask = AlgoNxpIMX8MMData.HAB_LOCK_MASK;
                 response = _nxpJtag.ReadOcotpFuseWord(regWordAddress);
                 if (response.Fail)
                 {

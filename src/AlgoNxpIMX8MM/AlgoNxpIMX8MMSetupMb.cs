@@ -4,6 +4,7 @@ using AlgoBase;
 using AlgoPhy;
 using AlbeRo.Logger;
 using AlbeRo.Viper.DriverInterface.Driver;
+using JtagDesignNxpIMX8MM;
 using ViperExceptions;
 
 namespace AlgoNxpIMX8MM
@@ -73,7 +74,7 @@ namespace AlgoNxpIMX8MM
             for (int i = 0; i < MaxReads; i++)
             {
                 // We expect zeroes in the scratch area until the MB code boots up, so keep polling.
-                scrVal = _api.MBReadMemory(0x1FFC, false);
+                scrVal = _api.MBReadMemory(AlgoJtagDesignNxpIMX8MM.MB_REPLY_ADDRESS, false);
                 if (scrVal == 0x120055AA)
                 {
                     break;
@@ -88,28 +89,28 @@ namespace AlgoNxpIMX8MM
             }
 
             // Write the first request (Check Version) to the MB, which should react basically immediately
-            _api.MBWriteMemory(0xF, 0x1FF8, false);
+            _api.MBWriteMemory(0xF, AlgoJtagDesignNxpIMX8MM.MB_REQUEST_ADDRESS, false);
 
             for (int i = 0; i < MaxReads; i++)
             {
-                scrVal = _api.MBReadMemory(0x1FFC, false);
-                if (scrVal == 0x6700AA55)
+                scrVal = _api.MBReadMemory(AlgoJtagDesignNxpIMX8MM.MB_REPLY_ADDRESS, false);
+                if (scrVal == AlgoJtagDesignNxpIMX8MM.MB_REPLY_DONE)
                 {
                     break;
                 }
             }
 
             // Same pattern: the loop alone does not distinguish success from running out of tries.
-            if (scrVal != 0x6700AA55)
+            if (scrVal != AlgoJtagDesignNxpIMX8MM.MB_REPLY_DONE)
             {
                 throw new ViperException(AlgoFoundation.ErrorCodes.InvalidParameter, $" MB - ByteCode did not react to first initial handshake. ");
             }
 
             // Clear
-            _api.MBWriteMemory(0x0, 0x1FF8, false);
+            _api.MBWriteMemory(0x0, AlgoJtagDesignNxpIMX8MM.MB_REQUEST_ADDRESS, false);
 
             // Clear what we received.
-            scrVal = _api.MBReadMemory(0x1FFC, false);
+            scrVal = _api.MBReadMemory(AlgoJtagDesignNxpIMX8MM.MB_REPLY_ADDRESS, false);
         }
 
         #region Unused Interface Members

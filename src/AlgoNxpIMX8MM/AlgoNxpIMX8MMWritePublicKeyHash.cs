@@ -185,8 +185,8 @@ namespace AlgoNxpIMX8MM
             bool errorsWereFound = false;
             // Validate the public key hash exists, if specified
             if (SecureBootPublicKeyHash == null || String.IsNullOrEmpty(SecureBootPublicKeyHash.Handle) || SecureBootPublicKeyHash.Handle == "00000000-0000-0000-0000-000000000000" ||
-                (SecureBootPublicKeyHash.Encrypt && (SecureBootPublicKeyHash.EncryptedData == null || SecureBootPublicKeyHash.EncryptedData.Length < 32)) ||
-                (!SecureBootPublicKeyHash.Encrypt && (SecureBootPublicKeyHash.Value == null || !(SecureBootPublicKeyHash.Value is byte[]) || ((byte[])SecureBootPublicKeyHash.Value).Length != 32)))
+                (SecureBootPublicKeyHash.Encrypt && (SecureBootPublicKeyHash.EncryptedData == null || SecureBootPublicKeyHash.EncryptedData.Length < AlgoNxpIMX8MMData.PUBLICKEY_HASH_LENGTH)) ||
+                (!SecureBootPublicKeyHash.Encrypt && (SecureBootPublicKeyHash.Value == null || !(SecureBootPublicKeyHash.Value is byte[]) || ((byte[])SecureBootPublicKeyHash.Value).Length != AlgoNxpIMX8MMData.PUBLICKEY_HASH_LENGTH)))
             {
                 errors.Add(new DriverValidationError(DriverValidationError.ErrorCatagory.DriverConfiguration, "Secure Boot (HAB) Public Key hash is missing or invalid."));
                 errorsWereFound = true;

@@ -103,13 +103,13 @@ namespace AlgoNxpIMX8MM
             uint verifyFuse1 = AlgoNxpIMX8MMData.UintFromByteArray(inData, byteIndex);
             byteIndex += 4;
             uint readFuse1 = AlgoNxpIMX8MMData.UintFromByteArray(responseFuse1.ResponseData, 0);
-            uint mask1 = 0xFFFFFFFF;
+            uint mask1 = AlgoNxpIMX8MMData.MACADDRESS0_MASK;
             uint verifyFuse2 = AlgoNxpIMX8MMData.UintFromByteArray(inData, byteIndex);
             byteIndex += 4;
             uint readFuse2 = AlgoNxpIMX8MMData.UintFromByteArray(responseFuse2.ResponseData, 0);
             // Only the low 16 bits of the second word take part, so the first word plus two bytes
             // of the second are compared; its upper half is ignored.
-            uint mask2 = 0x0000FFFF;
+            uint mask2 = AlgoNxpIMX8MMData.MACADDRESS1_MASK;
             if ((readFuse1 & mask1) != (verifyFuse1 & mask1) ||
                 (readFuse2 & mask2) != (verifyFuse2 & mask2))
             {

@@ -113,7 +113,7 @@ namespace AlgoNxpIMX8MM
 
             // Only the six address bytes are stored, and only after both fuse writes have
             // succeeded.
-            _imxData.MacAddress = new byte[6];
+            _imxData.MacAddress = new byte[AlgoNxpIMX8MMData.MAC_ADDRESS_LENGTH];
             Array.Copy(data, _imxData.MacAddress, _imxData.MacAddress.Length);
         }
 

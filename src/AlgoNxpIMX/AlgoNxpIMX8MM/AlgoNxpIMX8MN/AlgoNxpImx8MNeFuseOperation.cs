@@ -154,7 +154,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                     // Maps the shadow offset to a mask entry, one per 16 bytes starting at offset
                     // 1024; offset 1040 gives index 1. Offsets below 1024 give a negative index
                     // and throw.
-                    long maskIndex = ((_startOffset + item) - 1024) / 16;
+                    long maskIndex = ((_startOffset + item) - AlgoNxpIMX8MMData.FUSE_SHADOW_BASE_OFFSET) / AlgoNxpIMX8MMData.FUSE_SHADOW_INCREMENT_PER_WORD;
                     // A zero mask marks the whole word as not to be burned, so it is skipped even
                     // if the image holds data for it.
                     if (_parms.eFuseMasks[maskIndex] != 0x00000000)
@@ -243,7 +243,7 @@ namespace AlgoNxpIMX.AlgoNxpIMX8MM.AlgoNxpIMX8MN
                 Array.Copy(slice.Data, 0, shadow, 0, slice.Length);
                 for (int item = 0; item < slice.Length; item += 16)
                 {
-                    long maskIndex = ((_startOffset + item) - 1024) / 16;
+                    long maskIndex = ((_startOffset + item) - AlgoNxpIMX8MMData.FUSE_SHADOW_BASE_OFFSET) / AlgoNxpIMX8MMData.FUSE_SHADOW_INCREMENT_PER_WORD;
                     // Only the bits set in this mask are compared; a zero mask excludes the word
                     // from verification entirely.
                     uint eFuseMask = _parms.eFuseMasks[maskIndex];
