@@ -402,9 +402,7 @@ In addition, these provisioned OTP fuse areas are locked, and the HAB enforcemen
         /// </summary>
         public override bool DoContinuityTest()
         {
-            bool ret = false;
-
-            return ret;
+            return false;
         }
 
         /// <summary>

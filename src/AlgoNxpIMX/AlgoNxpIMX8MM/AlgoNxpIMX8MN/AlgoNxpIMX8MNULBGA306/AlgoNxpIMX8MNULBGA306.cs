@@ -346,9 +346,7 @@ Warning:
         public override bool DoContinuityTest()
         {
             //Not in use
-            bool result = false;
-
-            return result;
+            return false;
         }
 
         public override bool DoEmptySocketTest()
